@@ -39,7 +39,7 @@ public partial class Program
         FlightGlobals.Bodies[1].atmosphereTemperatureSeaLevel = 288;
     }
 
-    // Loads the scene at UT from, then runs 20 s of frames while UT moves evenly to to.
+    // Loads the scene at UT "from", then runs 20 s of frames while UT moves evenly to "to".
     public static void Play(GameScenes scene, double from, double to)
     {
         const int frames = 1000;
