@@ -69,6 +69,8 @@ public class SupernovaTests
         float scale = Body("Aetheris").scaledBody.transform.localScale.x;
         Assert.InRange(scale, 0.41f, 0.99f);
         Assert.Equal(1f, ScaledLight("Aetheris").intensity);
+        Program.Play(GameScenes.SPACECENTER, Year - 1000000, Year - 1000000);
+        Assert.Equal(scale, Body("Aetheris").scaledBody.transform.localScale.x, 0.01f);
 
         Program.BuildBodies();
         Program.Play(GameScenes.FLIGHT, Year - 25, Year - 20);
@@ -120,6 +122,8 @@ public class SupernovaTests
         Assert.Equal(273, Body("Kerbin").atmosphereTemperatureSeaLevel);
         Assert.Equal(new Color(0.55f, 0.65f, 0.80f, 1f), ScaledRenderer("Kerbin").material.color);
         Assert.Equal(new Color(0.01f, 0.02f, 0.04f, 1f), RenderSettings.ambientLight);
+        Program.Play(GameScenes.SPACECENTER, 2 * Year, 2 * Year);
+        Assert.Equal(273, Body("Kerbin").atmosphereTemperatureSeaLevel);
     }
 
     [Fact]

@@ -77,9 +77,9 @@ namespace ValteMex
             }
         }
 
-        private Vector3 aetherisBaseScale = Vector3.one;
-        private float aetherisBaseLightIntensity = -1f;
-        private bool scaleStored = false;
+        private static Vector3 aetherisBaseScale = Vector3.one;
+        private static float aetherisBaseLightIntensity = -1f;
+        private static bool scaleStored = false;
 
         private void ApplyState()
         {
@@ -303,12 +303,15 @@ namespace ValteMex
             return null;
         }
 
+        private static CelestialBody cooledKerbin = null;
+
         private void SetKerbinIceAge()
         {
             CelestialBody kerbin = GetBody("Kerbin");
             if (kerbin == null) return;
 
-            if (kerbin.atmosphere) kerbin.atmosphereTemperatureSeaLevel -= 15;
+            if (kerbin.atmosphere && kerbin != cooledKerbin) kerbin.atmosphereTemperatureSeaLevel -= 15;
+            cooledKerbin = kerbin;
 
             if (kerbin.scaledBody != null)
             {
